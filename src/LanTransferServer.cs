@@ -78,9 +78,9 @@ public sealed class LanTransferServer : IAsyncDisposable
         {
             if (clientMode) return Results.StatusCode(StatusCodes.Status403Forbidden);
             var payload = await context.Request.ReadFromJsonAsync<JsonObject>();
-            // A missing command becomes an empty string and a missing payload an empty object.
-            // Enqueue alone decides validity.
-            lock (workspace) { var result = workspace.Enqueue(Convert.ToString(payload?["command"]) ?? "", payload?["payload"] as JsonObject ?? new JsonObject()); return result ? Results.Ok(new { ok = true }) : Results.BadRequest(new { error = "Comando inválido." }); }
+            // A missing payload becomes an empty object. ReceiveFromWorker alone decides validity,
+            // and a refusal is answered with its message.
+            lock (workspace) { try { workspace.ReceiveFromWorker(workerId, payload ?? new JsonObject()); return Results.Ok(new { ok = true }); } catch (InvalidOperationException error) { return Results.BadRequest(new { error = error.Message }); } }
         });
         app.MapGet("/lan/client", () =>
         {
@@ -101,11 +101,13 @@ public sealed class LanTransferServer : IAsyncDisposable
             {
                 var client = JsonNode.Parse((workspace.Get("clients") ?? "[]")!)!.AsArray().FirstOrDefault(item => item?["id"]?.GetValue<long>() == workerId);
                 if (client is null || command["client_id"]?.GetValue<long>() != workerId) return Results.BadRequest(new { error = "Cliente da sessão inválido." });
-                // Requester identity comes from the session, not the body. DeepClone is required
-                // because a JsonNode can belong to only one parent.
-                var request = new JsonObject { ["submission_id"] = Convert.ToString(payload?["submission_id"]), ["requester_id"] = workerId, ["requester_name"] = client["name"]?.ToString(), ["authorized_actions"] = client["authorized_actions"]?.DeepClone(), ["command"] = command };
-                var queued = workspace.QueueRequest(request);
-                return Results.Accepted(value: new { submission_id = request["submission_id"]!.ToString(), queued = queued ? 1 : 0 });
+                // Requester identity comes from the session, not the body: ReceiveRequest adds it.
+                // The command's fields go to the top level, as LocalRequestWindow stores them.
+                // DeepClone is required because a JsonNode can belong to only one parent.
+                var request = new JsonObject { ["submission_id"] = Convert.ToString(payload?["submission_id"]) };
+                foreach (var field in new[] { "equipment_id", "type", "period", "description", "meter", "items" }) request[field] = command[field]?.DeepClone();
+                try { var queued = workspace.ReceiveRequest(workerId, request); return Results.Accepted(value: new { submission_id = request["submission_id"]!.ToString(), queued = queued ? 1 : 0 }); }
+                catch (InvalidOperationException error) { return Results.BadRequest(new { error = error.Message }); }
             }
         });
         // The fingerprint is SHA-256 of the certificate DER, so phones can pin this self-signed

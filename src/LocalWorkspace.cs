@@ -380,7 +380,7 @@ public sealed class LocalWorkspace
         }
         transaction.Commit();
     }
-    public void ReceiveRequest(long requesterId, JsonObject input)
+    public bool ReceiveRequest(long requesterId, JsonObject input)
     {
         var submissionId = input["submission_id"]?.ToString();
         if (!Guid.TryParse(submissionId, out _)) throw new InvalidOperationException("Identificador da solicitação inválido.");
@@ -399,7 +399,7 @@ public sealed class LocalWorkspace
             if (check.ExecuteScalar() is string known)
             {
                 if (known != hash) throw new InvalidOperationException("Identificador já utilizado para outra solicitação.");
-                return;
+                return false;
             }
         }
         // Requesters and their authorised equipment come from the "clients" setting; a requester
@@ -420,6 +420,7 @@ public sealed class LocalWorkspace
             insert.ExecuteNonQuery();
         }
         transaction.Commit();
+        return true;
     }
     public IReadOnlyList<JsonObject> Requests(bool onlyPending = true)
     {

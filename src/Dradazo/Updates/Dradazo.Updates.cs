@@ -56,3 +56,5 @@ public static class AppUpdates
     public static void Download(AppRelease release) =>
         Process.Start(new ProcessStartInfo(release.Download.AbsoluteUri) { UseShellExecute = true });
 }
+
+public sealed record AppRelease(Version Version, string Notes, Uri Download);
