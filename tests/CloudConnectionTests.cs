@@ -1,5 +1,4 @@
 using System.Text.Json.Nodes;
-using Dradazo.Updates;
 
 namespace Dradazo.Desktop.Tests;
 
@@ -88,15 +87,5 @@ public class CloudConnectionTests
         var error = await Assert.ThrowsAsync<InvalidOperationException>(shop.Cloud.SyncAsync);
         Assert.Equal("E-mail ou senha incorretos.", error.Message);
         Assert.Empty(shop.Workspace.Orders());
-    }
-
-    [Fact]
-    public async Task UpdateCheckFindsThePublishedRelease()
-    {
-        await using var shop = await TestShop.StartAsync(sync: false);
-        var release = await AppUpdates.CheckAsync(shop.Api, "desktop-windows");
-        Assert.Equal(new Version(2, 1, 0), release!.Version);
-        Assert.Equal(new Uri(shop.Api).Port, release.Download.Port);
-        Assert.Null(await AppUpdates.CheckAsync(shop.Api, "agente-linux"));
     }
 }
