@@ -1,3 +1,4 @@
+using System.Text.Json;
 
 namespace Dradazo.Desktop;
 
@@ -15,9 +16,10 @@ public sealed partial class LoginWindow
         CloudConnection? cloud = null;
         try
         {
-            if (!Uri.TryCreate(server.Text.Trim(), UriKind.Absolute, out _) || string.IsNullOrWhiteSpace(email.Text)) throw new InvalidOperationException("Informe o servidor da loja e o e-mail.");
-            var workspace = new LocalWorkspace(server.Text.Trim(), email.Text.Trim());
-            cloud = new CloudConnection(server.Text.Trim(), email.Text.Trim(), password.Password, workspace);
+            var (address, account) = (server.Text.Trim(), email.Text.Trim());
+            if (!Uri.TryCreate(address, UriKind.Absolute, out _) || account.Length == 0) throw new InvalidOperationException("Informe o servidor da loja e o e-mail.");
+            var workspace = new LocalWorkspace(address, account);
+            cloud = new CloudConnection(address, account, password.Password, workspace);
             if (offline)
             {
                 if (!workspace.Unlock(password.Password)) throw new InvalidOperationException("Senha incorreta, ou este computador ainda não foi preparado. Entre uma vez com internet.");
@@ -26,7 +28,7 @@ public sealed partial class LoginWindow
             {
                 await cloud.SyncAsync();
                 workspace.SetPin(password.Password);
-                new RememberedAccount(server.Text.Trim(), email.Text.Trim(), workspace.Get("user_name") ?? email.Text.Trim()).Save();
+                new RememberedAccount(address, account, workspace.Get("user_name") ?? account).Save();
             }
             new StoreWindow(workspace, cloud).Show();
             Close();
@@ -47,10 +49,10 @@ public sealed partial class LoginWindow
 public sealed record RememberedAccount(string Server, string Email, string Name)
 {
     private static readonly string FilePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DRADAZO", "Desktop", "account.json");
-    public static RememberedAccount? Load() => File.Exists(FilePath) ? System.Text.Json.JsonSerializer.Deserialize<RememberedAccount>(File.ReadAllText(FilePath)) : null;
+    public static RememberedAccount? Load() => File.Exists(FilePath) ? JsonSerializer.Deserialize<RememberedAccount>(File.ReadAllText(FilePath)) : null;
     public void Save()
     {
         Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
-        File.WriteAllText(FilePath, System.Text.Json.JsonSerializer.Serialize(this));
+        File.WriteAllText(FilePath, JsonSerializer.Serialize(this));
     }
 }

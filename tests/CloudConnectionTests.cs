@@ -39,9 +39,7 @@ public class CloudConnectionTests
         await using var shop = await TestShop.StartAsync();
         shop.Workspace.QueueCatalog(null, "customers", new JsonObject { ["name"] = "Empresa C", ["data"] = new JsonObject() });
         var created = shop.Workspace.CatalogPending().Single()["local_key"]!.ToString();
-        var stale = shop.Record("1") with { Data = shop.Record("1").Data.DeepClone().AsObject() };
-        stale.Data["revision"] = 0;
-        shop.Workspace.QueueCatalog(stale, "customers", new JsonObject { ["name"] = "Empresa A1" });
+        shop.Workspace.QueueCatalog(shop.Stale("1"), "customers", new JsonObject { ["name"] = "Empresa A1" });
         shop.Workspace.QueueCatalog(shop.Record("2"), "customers", new JsonObject { ["name"] = " " });
 
         Assert.Equal(1, await shop.Cloud.SyncAsync());

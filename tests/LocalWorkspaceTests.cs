@@ -5,12 +5,6 @@ namespace Dradazo.Desktop.Tests;
 public class LocalWorkspaceTests
 {
     private static JsonObject Values(string name) => new() { ["name"] = name, ["data"] = new JsonObject() };
-    private static CatalogRecord Stale(CatalogRecord record)
-    {
-        var data = record.Data.DeepClone().AsObject();
-        data["revision"] = 0;
-        return record with { Data = data };
-    }
     private static JsonObject Request(long equipment) => new() { ["submission_id"] = Guid.NewGuid().ToString(), ["equipment_id"] = equipment, ["type"] = "technical", ["period"] = "any", ["description"] = "Não liga", ["meter"] = null };
     private static JsonObject Change(string status, long revision = 1, string receiver = "Cliente A") => new()
     {
@@ -74,8 +68,8 @@ public class LocalWorkspaceTests
     {
         await using var shop = await TestShop.StartAsync();
         var workspace = shop.Workspace;
-        workspace.QueueCatalog(Stale(shop.Record("1")), "customers", Values("Local A"));
-        workspace.QueueCatalog(Stale(shop.Record("2")), "customers", Values("Local B"));
+        workspace.QueueCatalog(shop.Stale("1"), "customers", Values("Local A"));
+        workspace.QueueCatalog(shop.Stale("2"), "customers", Values("Local B"));
         Assert.Equal(0, await shop.Cloud.SyncAsync());
 
         workspace.AcceptServerCatalog("1");

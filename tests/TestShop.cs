@@ -38,5 +38,15 @@ sealed class TestShop : IAsyncDisposable
     }
     public CachedOrder Order(long id) => Workspace.Orders().Single(order => order.Id == id);
     public CatalogRecord Record(string key) => Workspace.Catalog().Single(row => row.Key == key);
+    /// <summary>
+    /// The record as a copy cached before a web change would hold it: an older revision.
+    /// </summary>
+    public CatalogRecord Stale(string key)
+    {
+        var record = Record(key);
+        var data = record.Data.DeepClone().AsObject();
+        data["revision"] = 0;
+        return record with { Data = data };
+    }
     public async ValueTask DisposeAsync() { Cloud.Dispose(); await App.DisposeAsync(); }
 }

@@ -62,7 +62,8 @@ sealed class Shop(JsonObject seed)
     private long revision = seed["revision"]?.GetValue<long>() ?? 1;
     private JsonArray Orders => seed["orders"]!.AsArray();
     private JsonArray Records => seed["catalog"]!.AsArray();
-    private static JsonObject Error(string message, bool withRemote = false, JsonNode? remote = null) => withRemote ? new() { ["error"] = message, ["remote"] = remote } : new() { ["error"] = message };
+    private static JsonObject Error(string message) => new() { ["error"] = message };
+    private static JsonObject Conflict(string message, JsonNode? remote) => new() { ["error"] = message, ["remote"] = remote };
     private static long NextId(JsonArray rows) => rows.Select(row => row!["id"]!.GetValue<long>()).DefaultIfEmpty(0).Max() + 1;
 
     public (int, JsonObject) Login(JsonObject? body)
@@ -130,8 +131,8 @@ sealed class Shop(JsonObject seed)
             links[part] = linked;
         }
         var record = action == "create" ? new JsonObject { ["id"] = NextId(Records), ["kind"] = kind, ["revision"] = 0L } : Records.FirstOrDefault(row => row!["id"]!.ToString() == body["record_id"]?.ToString() && row["kind"]?.ToString() == kind) as JsonObject;
-        if (record is null) return (409, Error("Este cadastro foi excluído na web.", true));
-        if (action != "create" && record["revision"]!.ToString() != body["revision"]?.ToString()) return (409, Error("Este cadastro foi alterado na web.", true, record.DeepClone()));
+        if (record is null) return (409, Conflict("Este cadastro foi excluído na web.", null));
+        if (action != "create" && record["revision"]!.ToString() != body["revision"]?.ToString()) return (409, Conflict("Este cadastro foi alterado na web.", record.DeepClone()));
         var id = record["id"]!.GetValue<long>();
         if (action == "delete")
         {
