@@ -39,5 +39,5 @@ public sealed record CachedOrder(JsonObject Data, bool Pending, string Error)
     /// A sync error takes precedence over the pending flag.
     /// </summary>
     public string SyncStatus => Error ?? (Pending ? "Alteração local pendente" : "Sincronizado");
-    public override string ToString() => $"SG-{Id:000000} · {Customer} · {OrderWindow.Statuses.GetValueOrDefault(Status, Status)}{(Pending ? " · Alteração local pendente" : "")}{(Error is null ? "" : " · Revisão necessária")}";
+    public override string ToString() => $"{Protocol} · {Customer} · {OrderWindow.Statuses.GetValueOrDefault(Status, Status)}{(Pending ? " · Alteração local pendente" : "")}{(Error is null ? "" : " · Revisão necessária")}";
 }

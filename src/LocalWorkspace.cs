@@ -70,6 +70,9 @@ public sealed class LocalWorkspace
         if (old is not null)
         {
             body = old["body"]!.DeepClone().AsObject();
+            // A save over a pending delete confirms the delete, as the catalogue window offers it,
+            // so it takes no values and the local record keeps its data.
+            delete |= body["action"]?.ToString() == "delete";
             if (delete)
             {
                 // A create that has not been synced cannot be turned into a delete.

@@ -13,8 +13,8 @@ public sealed class OrderWindow : DradazoWindow
     public static readonly Dictionary<string,string> Statuses=new(){["new"]="Recebido",["approved"]="Em preparação",["assigned"]="Agendado",["en_route"]="Em rota",["in_progress"]="Em atendimento",["pending"]="Pendente",["completed"]="Concluído",["cancelled"]="Cancelado"};
     public OrderWindow(LocalWorkspace workspace, CachedOrder order, CloudConnection cloud=null)
     {
-        // The id is padded to six digits, e.g. 42 becomes SG-000042.
-        Title=$"DRADAZO · SG-{order.Id:000000}"; Width=700; Height=680; WindowStartupLocation=WindowStartupLocation.CenterOwner;
+        // Without a stored protocol, the id is padded to six digits, e.g. 42 becomes SG-000042.
+        Title=$"DRADAZO · {order.Protocol}"; Width=700; Height=680; WindowStartupLocation=WindowStartupLocation.CenterOwner;
         // SelectedValue is the status id. All editing is locked while the order already holds a
         // queued local change.
         var status=new ComboBox{ItemsSource=Statuses,DisplayMemberPath="Value",SelectedValuePath="Key",SelectedValue=order.Status,Padding=new(8),IsEnabled=!order.Pending};

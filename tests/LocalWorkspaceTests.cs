@@ -61,6 +61,12 @@ public class LocalWorkspaceTests
         var created = workspace.Catalog().Single(row => row.Name == "Empresa Nova");
         error = Assert.Throws<InvalidOperationException>(() => workspace.QueueCatalog(created, "customers", new JsonObject(), delete: true));
         Assert.Equal("Sincronize o cadastro novo antes de solicitar sua exclusão.", error.Message);
+
+        // Saving over a pending delete keeps the delete, with no values and the local copy unchanged.
+        workspace.QueueCatalog(shop.Record("2"), "customers", new JsonObject(), delete: true);
+        workspace.QueueCatalog(shop.Record("2"), "customers", Values("Empresa B2"));
+        body = workspace.CatalogPending().Single(command => command["local_key"]!.ToString() == "2")["body"]!;
+        Assert.Equal(("delete", null, "Empresa B"), (body["action"]!.ToString(), body["values"], shop.Record("2").Name));
     }
 
     [Fact]
