@@ -42,12 +42,12 @@ public static class DesktopMedia
         // With no attachments, the panel stays empty and has no heading.
         if (order.Data["attachments"] is not JsonArray items || items.Count == 0) return panel;
         panel.Children.Add(Program.Label($"Fotos e vídeos do atendimento ({items.Count})"));
-        foreach (var nodeItem in items)
+        foreach (var item in items)
         {
-            if (nodeItem is null) continue;
+            if (item is null) continue;
             // Items without an id get no path and report the media as unavailable when clicked.
-            var path = nodeItem["id"] is null ? null : "/offline/files/" + nodeItem["id"];
-            var name = nodeItem["name"]?.ToString() ?? "Mídia";
+            var path = item["id"] is null ? null : "/offline/files/" + item["id"];
+            var name = item["name"]?.ToString() ?? "Mídia";
             var button = Program.Button("Abrir · " + name);
             button.Click += async (_, _) =>
             {

@@ -42,17 +42,17 @@ public sealed class LocalRequestWindow : DradazoWindow
                 // A description is required only for technical calls. Supply orders may leave it
                 // empty.
                 if(person.SelectedItem is not Choice who || equipment.SelectedItem is not Choice device) throw new InvalidOperationException("Sincronize e selecione um solicitante com equipamento autorizado."); var selectedType=((Choice)type.SelectedItem).Key; if(selectedType=="technical" && string.IsNullOrWhiteSpace(description.Text)) throw new InvalidOperationException("Descreva o problema.");
-                long? contador=null;
+                long? reading=null;
                 if(!string.IsNullOrWhiteSpace(meter.Text))
                 {
                     // Blank means no reading. Otherwise it must be a whole number of 0 or more,
                     // e.g. "1200" gives 1200.
-                    if(!long.TryParse(meter.Text, out var c) || c<0) throw new InvalidOperationException("Informe um contador válido.");
-                    contador=c;
+                    if(!long.TryParse(meter.Text, out var value) || value<0) throw new InvalidOperationException("Informe um contador válido.");
+                    reading=value;
                 }
                 // Every save gets a fresh submission_id. A blank meter is stored as JSON null. A
                 // non-numeric equipment key throws here, and the catch below shows it.
-                var payload = new JsonObject { ["submission_id"]=Guid.NewGuid().ToString(), ["equipment_id"]=long.Parse(device.Key), ["type"]=selectedType, ["period"]=((Choice)period.SelectedItem).Key, ["description"]=description.Text.Trim(), ["meter"]=contador };
+                var payload = new JsonObject { ["submission_id"]=Guid.NewGuid().ToString(), ["equipment_id"]=long.Parse(device.Key), ["type"]=selectedType, ["period"]=((Choice)period.SelectedItem).Key, ["description"]=description.Text.Trim(), ["meter"]=reading };
                 if(selectedType=="supply")
                 {
                     // Quantity must be 1–100 inclusive. Items are keyed by the supply choice, e.g.

@@ -230,9 +230,9 @@ public sealed class LocalWorkspace
         var record = Get("offline_pin")?.Split(':');
         // If no passcode has been set, unlocking fails.
         if (record is not { Length: 2 }) return false;
-        var available = Rfc2898DeriveBytes.Pbkdf2(pin, Convert.FromBase64String(record[0]), 600000, HashAlgorithmName.SHA256, 32);
+        var hash = Rfc2898DeriveBytes.Pbkdf2(pin, Convert.FromBase64String(record[0]), 600000, HashAlgorithmName.SHA256, 32);
         // Fixed-time comparison keeps the check's timing from depending on how many bytes match.
-        return CryptographicOperations.FixedTimeEquals(available, Convert.FromBase64String(record[1]));
+        return CryptographicOperations.FixedTimeEquals(hash, Convert.FromBase64String(record[1]));
     }
     public IReadOnlyList<CachedOrder> Orders()
     {

@@ -39,7 +39,7 @@ public sealed class StoreWindow : DradazoWindow
   boardScroll=new ScrollViewer{Content=board,HorizontalScrollBarVisibility=ScrollBarVisibility.Auto,VerticalScrollBarVisibility=ScrollBarVisibility.Disabled,Visibility=Visibility.Collapsed,Margin=new Thickness(0,16,0,0)};
   var shell=new DockPanel();
   var foot=new StackPanel();var conn=new StackPanel{Orientation=Orientation.Horizontal};conn.Children.Add(indicator);conn.Children.Add(connection);foot.Children.Add(conn);foot.Children.Add(footer);
-  var footer_box=new Border{Background=Brushes.White,Padding=new Thickness(20,12,20,12),Child=foot};DockPanel.SetDock(footer_box,Dock.Bottom);shell.Children.Add(footer_box);
+  var footerBox=new Border{Background=Brushes.White,Padding=new Thickness(20,12,20,12),Child=foot};DockPanel.SetDock(footerBox,Dock.Bottom);shell.Children.Add(footerBox);
   var sidebar=new StackPanel{Margin=new Thickness(14)};var mark=Program.Logo();mark.Source=new BitmapImage(new Uri("pack://application:,,,/DRADAZO.Desktop;component/Assets/logo-dark.png"));mark.Width=mark.Height=44;mark.Margin=new Thickness(0,0,10,0);sidebar.Children.Add(new StackPanel{Orientation=Orientation.Horizontal,Margin=new Thickness(6,8,0,24),Children={mark,new TextBlock{Text="DRADAZO",Foreground=Brushes.White,FontSize=28,FontWeight=FontWeights.Bold,VerticalAlignment=VerticalAlignment.Center}}});
   Nav("orders","Atendimentos","\uE8A5",()=>Navigate("orders"),sidebar);Nav("kanban","Kanban","\uE8FD",()=>Navigate("kanban"),sidebar);
   foreach (var kind in CatalogWindow.Kinds)Nav(kind.Key,kind.Value,kind.Key=="customers"?"\uE716":kind.Key=="equipment"?"\uE7F4":"\uE8B7",()=>Navigate(kind.Key),sidebar);
@@ -108,7 +108,7 @@ public sealed class StoreWindow : DradazoWindow
    heading.Text=section=="kanban"?"Kanban de atendimentos":"Atendimentos";subtitle.Text="Consulte o protocolo, cliente e equipamento. Abra um atendimento para revisar ou registrar uma alteração.";
    // Orders match on their text form or on the serial in Data. A null from either is treated as
    // empty text.
-   var rows=workspace.Orders().Where(e=>query.Length==0||(e.ToString()??"").Contains(query,StringComparison.OrdinalIgnoreCase)||(e.Data["serial"]?.ToString()??"").Contains(query,StringComparison.OrdinalIgnoreCase)).ToList();
+   var rows=workspace.Orders().Where(order=>query.Length==0||(order.ToString()??"").Contains(query,StringComparison.OrdinalIgnoreCase)||(order.Data["serial"]?.ToString()??"").Contains(query,StringComparison.OrdinalIgnoreCase)).ToList();
    if(section=="kanban")RenderBoard(rows);else{ImageColumn("Cliente","customer");ImageColumn("Equip.","equipment");ImageColumn("Equipe","user");Column("Protocolo","Protocol",.8);Column("Cliente","Customer",1.4);Column("Equipamento","Serial");Column("Situação","StatusLabel");Column("Sincronização","SyncStatus");list.ItemsSource=rows;}
    count.Text=$"{rows.Count} atendimento(s) · Total local: {workspace.Orders().Count}";
   }
@@ -193,7 +193,7 @@ public sealed class StoreWindow : DradazoWindow
   // The footer is redrawn before the await so the indicator turns blue and reads "Sincronizando"
   // while the sync runs.
   syncing=true;sync.IsEnabled=list.IsEnabled=create.IsEnabled=lan.IsEnabled=requests.IsEnabled=false;ReloadFooter();
-  try{int publish=await cloud.SyncAsync();online=true;remoteChanges=false;lastMessage=$"{publish} alteração(ões) confirmada(s). Itens com erro continuam preservados para revisão.";await LoadBranding(true);}
+  try{int confirmed=await cloud.SyncAsync();online=true;remoteChanges=false;lastMessage=$"{confirmed} alteração(ões) confirmada(s). Itens com erro continuam preservados para revisão.";await LoadBranding(true);}
   catch(Exception e){online=false;lastMessage=e.Message+" Seus dados locais foram mantidos.";}
   finally{syncing=false;sync.IsEnabled=list.IsEnabled=create.IsEnabled=lan.IsEnabled=requests.IsEnabled=true;Reload();}
   // CheckConnection returns early while syncing, so it runs only after the flag is cleared in
