@@ -88,7 +88,7 @@ public static class DesktopMedia
 
         // MediaElement plays from a URI, so the bytes go to a temp file. The GUID keeps names
         // unique across dialogs, and the original extension is kept.
-        var path = System.IO.Path.Combine(Path.GetTempPath(), "dradazo-media-" + Guid.NewGuid().ToString("N") + extension);
+        var path = Path.Combine(Path.GetTempPath(), "dradazo-media-" + Guid.NewGuid().ToString("N") + extension);
         File.WriteAllBytes(path, bytes);
         // Manual mode is required for the Play and Pause calls to control playback.
         var video = new MediaElement { Source = new Uri(path), LoadedBehavior = MediaState.Manual, UnloadedBehavior = MediaState.Close, Stretch = Stretch.Uniform };

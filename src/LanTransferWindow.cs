@@ -41,7 +41,7 @@ public sealed class LanTransferWindow : DradazoWindow
       .Where(address=>address.AddressFamily==AddressFamily.InterNetwork&&!IPAddress.IsLoopback(address))
       .Distinct().ToArray();
     var networkAddress=new ComboBox{ItemsSource=addresses,SelectedIndex=0,Padding=new(8)};
-    var pairing=new TextBox{IsReadOnly=true,AcceptsReturn=true,TextWrapping=System.Windows.TextWrapping.Wrap,Height=160,VerticalScrollBarVisibility=System.Windows.Controls.ScrollBarVisibility.Auto};
+    var pairing=new TextBox{IsReadOnly=true,AcceptsReturn=true,TextWrapping=System.Windows.TextWrapping.Wrap,Height=160,VerticalScrollBarVisibility=ScrollBarVisibility.Auto};
     var message=Program.Label("Sincronize primeiro com a nuvem para carregar a equipe e as O.S. Depois, esta transferência funciona sem internet.");
     var start=Program.Button("Abrir transferência para esta pessoa");
     start.Click+=async (_,_)=>{
